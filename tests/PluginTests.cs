@@ -126,28 +126,59 @@ namespace CommonInstallPlugin.Tests
                 + " -q \"INSERT INTO InstallExecuteSequence (Action, Condition, Sequence) VALUES ('SQLServerCheck_Uninstall', 'REMOVE', 200)\"");
         }
 
+        /// <summary>
+        /// The package's InstallExecuteSequence table, as msiinfo exports it.
+        /// </summary>
+        private static string Sequence(string path)
+        {
+            return MsiTool("msiinfo", "export \"" + path + "\" InstallExecuteSequence");
+        }
+
+        /// <summary>
+        /// A fresh folder of installed packages, named to the Windows Installer stand-in.
+        /// </summary>
+        private static string PackageFolder()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
+            Directory.CreateDirectory(folder);
+            Environment.SetEnvironmentVariable("MSI_PACKAGES", folder);
+            return folder;
+        }
+
         private const string UpgradeCode = "{5D4A6F10-3C2B-4E8A-9F1D-0A1B2C3D4E5F}";
 
         [Fact]
         public void PreInstallOnUpgrade_DisablesActionsInCachedPackagesThatPassTheCheck()
         {
-            string folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
-            Directory.CreateDirectory(folder);
+            string folder = PackageFolder();
             MakePackage(Path.Combine(folder, "second.msi"), "{5D4A6F10-0000-0000-0000-000000000001}", "FactoryTalk® View Studio", "6.10.00.1");
             MakePackage(Path.Combine(folder, "first.msi"), "{5D4A6F10-0000-0000-0000-000000000002}", "FactoryTalk® View Studio", "6.00.00");
             MakePackage(Path.Combine(folder, "other.msi"), "{5D4A6F10-0000-0000-0000-000000000003}", "Other Studio", "6.10.00");
-            Environment.SetEnvironmentVariable("MSI_PACKAGES", folder);
             var callback = new FakeCallback();
 
             Assert.False(Run("PreInstall", new FakeProduct { Name = "Any", UpgradeCode = UpgradeCode }, callback));
 
             Assert.Equal(new[] { "[FTViewSetupPlugin]:\tPreInstall stage starts." }, callback.Log);
-            Func<string, string> sequence = package => MsiTool("msiinfo", "export \"" + Path.Combine(folder, package) + "\" InstallExecuteSequence");
-            Assert.Contains("UninstallWarning\t0\t100", sequence("second.msi"));
-            Assert.Contains("SQLServerCheck_Uninstall\t0\t200", sequence("second.msi"));
-            Assert.Contains("UninstallWarning\t0\t100", sequence("first.msi"));
-            Assert.Contains("SQLServerCheck_Uninstall\tREMOVE\t200", sequence("first.msi"));
-            Assert.Contains("UninstallWarning\tREMOVE\t100", sequence("other.msi"));
+            Assert.Contains("UninstallWarning\t0\t100", Sequence(Path.Combine(folder, "second.msi")));
+            Assert.Contains("SQLServerCheck_Uninstall\t0\t200", Sequence(Path.Combine(folder, "second.msi")));
+            Assert.Contains("UninstallWarning\t0\t100", Sequence(Path.Combine(folder, "first.msi")));
+            Assert.Contains("SQLServerCheck_Uninstall\tREMOVE\t200", Sequence(Path.Combine(folder, "first.msi")));
+            Assert.Contains("UninstallWarning\tREMOVE\t100", Sequence(Path.Combine(folder, "other.msi")));
+            Directory.Delete(folder, true);
+        }
+
+        [Fact]
+        public void PreInstallOnUpgrade_LogsProductInfoThatDoesNotFit_AndExaminesNoLaterProduct()
+        {
+            string folder = PackageFolder();
+            MakePackage(Path.Combine(folder, "a.msi"), "{5D4A6F10-0000-0000-0000-000000000004}", new string('x', 100), "6.10.00");
+            MakePackage(Path.Combine(folder, "b.msi"), "{5D4A6F10-0000-0000-0000-000000000005}", "FactoryTalk® View Studio", "6.10.00");
+            var callback = new FakeCallback();
+
+            Assert.False(Run("PreInstall", new FakeProduct { Name = "Any", UpgradeCode = UpgradeCode }, callback));
+
+            Assert.Contains("[FTViewSetupPlugin]:\tCheck for product on box: failed to get product name for {5D4A6F10-0000-0000-0000-000000000004}", callback.Log);
+            Assert.Contains("UninstallWarning\tREMOVE\t100", Sequence(Path.Combine(folder, "b.msi")));
             Directory.Delete(folder, true);
         }
 
