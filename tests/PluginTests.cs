@@ -159,10 +159,12 @@ namespace CommonInstallPlugin.Tests
             Assert.False(Run("PreInstall", new FakeProduct { Name = "Any", UpgradeCode = UpgradeCode }, callback));
 
             Assert.Equal(new[] { "[FTViewSetupPlugin]:\tPreInstall stage starts." }, callback.Log);
-            Assert.Contains("UninstallWarning\t0\t100", Sequence(Path.Combine(folder, "second.msi")));
-            Assert.Contains("SQLServerCheck_Uninstall\t0\t200", Sequence(Path.Combine(folder, "second.msi")));
-            Assert.Contains("UninstallWarning\t0\t100", Sequence(Path.Combine(folder, "first.msi")));
-            Assert.Contains("SQLServerCheck_Uninstall\tREMOVE\t200", Sequence(Path.Combine(folder, "first.msi")));
+            string second = Sequence(Path.Combine(folder, "second.msi"));
+            Assert.Contains("UninstallWarning\t0\t100", second);
+            Assert.Contains("SQLServerCheck_Uninstall\t0\t200", second);
+            string first = Sequence(Path.Combine(folder, "first.msi"));
+            Assert.Contains("UninstallWarning\t0\t100", first);
+            Assert.Contains("SQLServerCheck_Uninstall\tREMOVE\t200", first);
             Assert.Contains("UninstallWarning\tREMOVE\t100", Sequence(Path.Combine(folder, "other.msi")));
             Directory.Delete(folder, true);
         }
