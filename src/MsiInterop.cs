@@ -380,7 +380,7 @@ namespace CommonInstallPlugin
         Direct = 2,
         Create = 3,
         CreateDirect = 4,
-        PatchFile = 8,
+        PatchFile = 16,  // MSIDBOPEN_PATCHFILE for the Unicode exports that CharSet.Auto binds
       };
 
       /// <summary>

@@ -432,7 +432,9 @@ namespace CommonInstallPlugin
                         bIsSuccessful = false;
                     }
                 }
+                subKey.Close();
             }
+            openKey.Close();
 
             return bIsSuccessful;
         }
