@@ -396,7 +396,7 @@ namespace CommonInstallPlugin
 
             // True when a value name is given, in which case only that value is deleted; otherwise
             // the whole subkey tree is removed.
-            bool bDelKey = !string.IsNullOrEmpty(strName);
+            bool bDelValue = !string.IsNullOrEmpty(strName);
 
             RegistryKey openKey = RegistryKey.OpenBaseKey(regHive, regView);
             // The subkey is opened writable. The tree delete below runs on the base key, using the
@@ -409,7 +409,7 @@ namespace CommonInstallPlugin
             }
             else
             {
-                if (bDelKey)
+                if (bDelValue)
                 {
                     try
                     {
