@@ -67,7 +67,6 @@ namespace CommonInstallPlugin
             PluginStage = pStage;
             PluginCallback = pCallback;
             PluginProduct = pProduct;
-            bool bResult = true;
 
             // The stage checks are independent ifs, not else-ifs. Every stage reported as true
             // runs its block, in this order.
@@ -268,7 +267,7 @@ namespace CommonInstallPlugin
                 WriteToLog("PostRepair stage ends.");
             }
 
-            return bResult;
+            return true;
         }
 
         #endregion Public Method
